@@ -21,7 +21,7 @@ namespace DearHanhuaPatch
         internal const string TargetExecMd5 = "baaec141606daa1ffae74135f5ba1036";
         internal const string TargetUifMd5 = "25190c396f0e596de11787bacbb71b64";
         internal const string TargetWinmmMd5 = "0e261fe017a5af2c87f0f56ad61588bd";
-        internal const string TargetFontMd5 = "504abdda545478632820c606a577b4a3";
+        internal const string TargetFontMd5 = "2aa099c7bb7a51eae4534c446b493075";
         internal const string FontFileName = "NotoSansSC-VF.ttf";
         internal const string GameRegKey = @"Software\light\Dear My Friend Complete version";
         internal const string FontRegKey = @"Software\Microsoft\Windows NT\CurrentVersion\Fonts";
