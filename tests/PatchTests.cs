@@ -14,7 +14,7 @@ namespace DearHanhuaPatch.Tests
     /// with its own home folder, so the logs, the per-user font, the registry under ~/.mono and
     /// the static SkipEnvironment never carry over from another test or an earlier run.
     /// </summary>
-    public sealed class CommandLineTests
+    public sealed class CommandLineTests : IDisposable
     {
         private readonly string root = Path.Combine(Path.GetTempPath(), "hanhua_" + Guid.NewGuid().ToString("N"));
         private readonly string appDir;
@@ -30,6 +30,14 @@ namespace DearHanhuaPatch.Tests
             gameDir = GameFolder.Make(Path.Combine(appDir, "game"));
             gameRegFile = Path.Combine(root, "home", ".mono", "registry", "CurrentUser", "software", "light",
                 "dear my friend complete version", "values.xml");
+        }
+
+        /// <summary>
+        /// A game folder left behind would be found by a later --detect or window search.
+        /// </summary>
+        public void Dispose()
+        {
+            Directory.Delete(root, true);
         }
 
         private int Run(params string[] args)
@@ -179,6 +187,7 @@ namespace DearHanhuaPatch.Tests
                 Click(form, "还原原版");
                 Assert.Equal(GameFolder.Original, File.ReadAllText(Path.Combine(gameDir, "system", "exec.dat")));
             }
+            Directory.Delete(gameDir, true);
         }
 
         private static void Click(Form form, string text)
