@@ -521,9 +521,12 @@ namespace DearHanhuaPatch
                     string userFontBak = null;
                     string existingFont = ExistingFontPath();
                     // If a matching font is already installed anywhere and registered, nothing is
-                    // copied to the per-user folder.
+                    // copied to the per-user folder and the registration below points at that copy.
                     if (existingFont != null && FontRegistered())
+                    {
+                        userFont = existingFont;
                         write("字体已安装并注册，跳过。");
+                    }
                     else if (!SkipEnvironment && (!File.Exists(userFont) || Md5File(userFont) != TargetFontMd5))
                     {
                         if (File.Exists(userFont))
@@ -534,19 +537,21 @@ namespace DearHanhuaPatch
                             ClearReadOnly(userFont);
                             File.Copy(userFont, userFontBak, true);
                         }
-                        WriteEntry(zip, fontItem, userFont);
-                        if (Md5File(userFont) != TargetFontMd5)
-                            throw new IOException("字体写入后校验失败。");
+                        // Recorded before the write, so rollback puts back the earlier font or
+                        // deletes a partly written one.
                         Change ch = new Change();
                         ch.Target = userFont; ch.Backup = userFontBak; ch.IsFont = true;
                         changes.Add(ch);
+                        WriteEntry(zip, fontItem, userFont);
+                        if (Md5File(userFont) != TargetFontMd5)
+                            throw new IOException("字体写入后校验失败。");
                         write("已安装字体：" + FontFileName);
                     }
 
                     if (!SkipEnvironment)
                     {
                         // Registers the font per user under HKCU, with the full path of the
-                        // per-user copy as the value.
+                        // per-user copy, or of the matching copy already installed, as the value.
                         using (RegistryKey key = Registry.CurrentUser.CreateSubKey(FontRegKey))
                         {
                             if (key == null) throw new InvalidOperationException("无法写入字体注册表。");

@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml.Linq;
 using Xunit;
 
 namespace DearHanhuaPatch.Tests
@@ -20,6 +21,7 @@ namespace DearHanhuaPatch.Tests
         private readonly string appDir;
         private readonly string gameDir;
         private readonly string gameRegFile;
+        private readonly string userFont;
 
         public CommandLineTests()
         {
@@ -30,6 +32,7 @@ namespace DearHanhuaPatch.Tests
             gameDir = GameFolder.Make(Path.Combine(appDir, "game"));
             gameRegFile = Path.Combine(root, "home", ".mono", "registry", "CurrentUser", "software", "light",
                 "dear my friend complete version", "values.xml");
+            userFont = Path.Combine(root, "home", ".local", "share", "Microsoft", "Windows", "Fonts", Program.FontFileName);
         }
 
         /// <summary>
@@ -45,6 +48,8 @@ namespace DearHanhuaPatch.Tests
             ProcessStartInfo psi = new ProcessStartInfo("mono",
                 "\"" + Path.Combine(appDir, "DearHanhuaPatch.exe") + "\" \"" + string.Join("\" \"", args) + "\"");
             psi.UseShellExecute = false;
+            // Under Mono the Windows folder is empty, so the Windows Fonts folder is "Fonts" here.
+            psi.WorkingDirectory = root;
             psi.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
             psi.EnvironmentVariables.Remove("XDG_DATA_HOME");
             using (Process p = Process.Start(psi))
@@ -82,6 +87,20 @@ namespace DearHanhuaPatch.Tests
             string reg = File.ReadAllText(gameRegFile);
             Assert.Contains("Noto Sans SC", reg);
             Assert.Contains(gameDir, reg);
+        }
+
+        [Fact]
+        public void ApplyRegistersTheMatchingFontItFindsInsteadOfAMissingUserCopy()
+        {
+            Run("--apply", gameDir);
+            Directory.CreateDirectory(Path.Combine(root, "Fonts"));
+            File.Move(userFont, Path.Combine(root, "Fonts", Program.FontFileName));
+            Assert.Equal(0, Run("--apply", gameDir));
+            Assert.Contains("字体已安装并注册，跳过。", Log("apply.log"));
+            string registered = XDocument.Load(Path.Combine(root, "home", ".mono", "registry", "CurrentUser", "software",
+                "microsoft", "windows nt", "currentversion", "fonts", "values.xml")).Root.Elements()
+                .Single(v => (string)v.Attribute("name") == Program.FontRegValue).Value;
+            Assert.True(File.Exists(Path.Combine(root, registered)));
         }
 
         [Fact]
@@ -162,7 +181,7 @@ namespace DearHanhuaPatch.Tests
             Assert.Equal(0, Run("--apply", gameDir, "--files-only"));
             Assert.Equal(GameFolder.Payload("files/system/exec.dat"), File.ReadAllBytes(Game("system/exec.dat")));
             Assert.False(File.Exists(gameRegFile));
-            Assert.False(File.Exists(Path.Combine(root, "home", ".local", "share", "Microsoft", "Windows", "Fonts", Program.FontFileName)));
+            Assert.False(File.Exists(userFont));
 
             Run("--apply", gameDir);
             Assert.Equal(0, Run("--restore", gameDir, "--files-only"));
